@@ -254,7 +254,7 @@ namespace RenneNex.Patches
             var eligible = candidates.Where(candidate => SquaredDistance(candidate.Position, position) <= squared).OrderBy(candidate => candidate.CharacterId.UserID).ThenBy(candidate => candidate.CharacterId.ID).ToList();
             if (mode == DistributionMode.EveryPlayer) return eligible;
             // The last hitter must also be within range. Otherwise nobody receives loot.
-            if (mode == DistributionMode.LastHitter) return eligible.Where(candidate => candidate.CharacterId == damage.LastPlayer).Take(1).ToList();
+            if (mode == DistributionMode.LastHit) return eligible.Where(candidate => candidate.CharacterId == damage.LastPlayer).Take(1).ToList();
             // Top damage: only players that are in range and appear in the damage map can win. An
             // empty map gives no recipient.
             return eligible.Where(candidate => damage.Damage.ContainsKey(candidate.CharacterId)).OrderByDescending(candidate => damage.Damage[candidate.CharacterId]).Take(1).ToList();
