@@ -26,6 +26,6 @@ public sealed class LoadTests : PluginFixture
 
         Assert.Equal(0f, plugin.DropChanceMultiplierPerStar.Value);
         Assert.Equal(edited, File.ReadAllText(Path.Combine(folder, "RenneNex_MonsterDrops.json")));
-        Assert.Equal(1, plugin.LootConfig.Snapshot.MonsterDrops.Count);
+        Assert.Single(plugin.LootConfig.Snapshot.MonsterDrops);
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -16,12 +18,14 @@ public abstract class PluginFixture : IDisposable
     private readonly TextWriter console = Console.Out;
     protected readonly StringWriter Output = new StringWriter();
     protected readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "RenneNex.Tests", Guid.NewGuid().ToString("N"));
+    protected readonly Host Host = new Host();
     protected GameObject PluginObject;
 
     protected PluginFixture()
     {
         BepInEx.Paths.ConfigPath = ConfigPath;
         Console.SetOut(Output);
+        MessageHud.m_shown.Clear();
     }
 
     protected Plugin LoadPlugin()
@@ -30,9 +34,25 @@ public abstract class PluginFixture : IDisposable
         return PluginObject.AddComponent<Plugin>();
     }
 
+    /// <summary>
+    /// Writes a file under the config folder before the plugin starts.
+    /// </summary>
+    protected void WriteConfig(string file, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(ConfigPath, file)));
+        File.WriteAllText(Path.Combine(ConfigPath, file), text);
+    }
+
+    protected int InInventory(string prefab) => Host.Player.GetInventory().GetAllItems().Where(item => item.m_dropPrefab.name == prefab).Sum(item => item.m_stack);
+    protected int OnGround(string prefab) => ItemDrop.s_instances.Where(drop => drop.m_itemData.m_dropPrefab.name == prefab).Sum(drop => drop.m_itemData.m_stack);
+
     public virtual void Dispose()
     {
+        if (Host.Running)
+            Host.Quit();
         UnityEngine.Object.Destroy(PluginObject);
+        foreach (var drop in ItemDrop.s_instances.ToArray())
+            UnityEngine.Object.Destroy(drop.gameObject);
         Console.SetOut(console);
         Directory.Delete(ConfigPath, true);
     }
