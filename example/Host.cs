@@ -10,7 +10,8 @@ namespace Example;
 
 /// <summary>
 /// Plays the host's part: loads the plugin as BepInEx does, lets the game load its prefabs, starts
-/// a session as the server with a local player, and runs a player's commands.
+/// a session (as the server unless told otherwise) with a local player, and runs a player's
+/// commands.
 /// </summary>
 public sealed class Host
 {
@@ -22,14 +23,14 @@ public sealed class Host
     public Player Player { get; private set; }
     public bool Running => session;
 
-    public void Start(string configPath)
+    public void Start(string configPath, bool server = true)
     {
         Paths.ConfigPath = configPath;
         pluginObject = new GameObject("BepInEx_Manager");
         pluginObject.AddComponent<Plugin>();
         GameContent.Load();
         session = new GameObject("_ZNet");
-        session.AddComponent<ZNet>();
+        session.AddComponent<ZNet>().m_isServer = server;
         Frame.Step();
         Player = Spawn("Player", default).GetComponent<Player>();
     }
@@ -100,7 +101,7 @@ public sealed class Host
         Object.Destroy(pluginObject);
     }
 
-    private static GameObject Spawn(string prefab, Vector3 position)
+    public static GameObject Spawn(string prefab, Vector3 position)
     {
         var gameObject = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
         gameObject.SetActive(true);

@@ -48,8 +48,7 @@ public abstract class PluginFixture : IDisposable
 
     public virtual void Dispose()
     {
-        if (Host.Running)
-            Host.Quit();
+        Host.Quit();
         UnityEngine.Object.Destroy(PluginObject);
         foreach (var drop in ItemDrop.s_instances.ToArray())
             UnityEngine.Object.Destroy(drop.gameObject);
