@@ -45,17 +45,6 @@ public sealed class MultiplayerTests : PluginFixture
         return package;
     }
 
-    private static ZPackage Settings(params (string File, string Section, string Key, string Value)[] entries)
-    {
-        var package = new ZPackage();
-        package.Write((byte)0);
-        package.Write(entries.Length);
-        foreach (var entry in entries)
-            foreach (string part in new[] { entry.File, entry.Section, entry.Key, entry.Value })
-                package.Write(part);
-        return package;
-    }
-
     private static bool? ReadOnly(ConfigEntryBase entry) => entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Single().ReadOnly;
 
     [Fact]

@@ -43,6 +43,20 @@ public abstract class PluginFixture : IDisposable
         File.WriteAllText(Path.Combine(ConfigPath, file), text);
     }
 
+    /// <summary>
+    /// A settings package as Jotunn lays it out: a byte, a count, then file, section, key and value.
+    /// </summary>
+    internal static ZPackage Settings(params (string File, string Section, string Key, string Value)[] entries)
+    {
+        var package = new ZPackage();
+        package.Write((byte)0);
+        package.Write(entries.Length);
+        foreach (var entry in entries)
+            foreach (string part in new[] { entry.File, entry.Section, entry.Key, entry.Value })
+                package.Write(part);
+        return package;
+    }
+
     protected int InInventory(string prefab) => Host.Player.GetInventory().GetAllItems().Where(item => item.m_dropPrefab.name == prefab).Sum(item => item.m_stack);
     protected int OnGround(string prefab) => ItemDrop.s_instances.Where(drop => drop.m_itemData.m_dropPrefab.name == prefab).Sum(drop => drop.m_itemData.m_stack);
 
@@ -53,6 +67,7 @@ public abstract class PluginFixture : IDisposable
         foreach (var drop in ItemDrop.s_instances.ToArray())
             UnityEngine.Object.Destroy(drop.gameObject);
         Console.SetOut(console);
-        Directory.Delete(ConfigPath, true);
+        if (Directory.Exists(ConfigPath))
+            Directory.Delete(ConfigPath, true);
     }
 }
