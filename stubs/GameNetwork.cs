@@ -84,7 +84,7 @@ public sealed class ZDO
     private readonly Dictionary<string, object> values = new Dictionary<string, object>();
     private readonly int prefab;
     private long owner;
-    private Vector3 position;
+    private readonly Vector3 position;
 
     internal ZDO(ZDOID uid, int prefab, long owner, Vector3 position)
     {
@@ -100,7 +100,6 @@ public sealed class ZDO
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public Vector3 GetPosition() => position;
-    public void SetPosition(Vector3 pos) => position = pos;
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
