@@ -26,6 +26,7 @@ public sealed class Host
     public void Start(string configPath, bool server = true)
     {
         Paths.ConfigPath = configPath;
+        creatures.Clear();
         pluginObject = new GameObject("BepInEx_Manager");
         pluginObject.AddComponent<Plugin>();
         GameContent.Load();
@@ -54,7 +55,7 @@ public sealed class Host
         float damage = 0f;
         switch (name)
         {
-            case "spawn" when args.Length >= 1 && (args.Length == 1 || int.TryParse(args[1], out number)):
+            case "spawn" when args.Length == 1 || args.Length == 2 && int.TryParse(args[1], out number):
                 var prefab = ZNetScene.instance.GetPrefab(args[0]);
                 if (!prefab || !prefab.GetComponent<Character>() || prefab.GetComponent<Player>())
                     return Usage;
@@ -67,7 +68,7 @@ public sealed class Host
                 var target = creatures[number - 1];
                 target.Damage(new HitData { m_damage = damage, m_attacker = Player });
                 return target ? $"{target.gameObject.name} {number} has {target.GetHealth()} health" : $"{target.gameObject.name} {number} died";
-            case "give" when args.Length >= 1 && (args.Length == 1 || int.TryParse(args[1], out number)):
+            case "give" when args.Length == 1 || args.Length == 2 && int.TryParse(args[1], out number):
                 var item = ObjectDB.instance.GetItemPrefab(args[0]);
                 if (!item)
                     return Usage;
