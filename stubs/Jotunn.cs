@@ -209,7 +209,7 @@ namespace Jotunn.Managers
             package.Write(entries.Count);
             foreach (var entry in entries)
             {
-                package.Write(Path.GetRelativePath(Paths.ConfigPath, entry.ConfigFile.ConfigFilePath));
+                package.Write(RelativePath(entry.ConfigFile));
                 package.Write(entry.Definition.Section);
                 package.Write(entry.Definition.Key);
                 package.Write(entry.GetSerializedValue());
@@ -258,13 +258,21 @@ namespace Jotunn.Managers
                 string file = package.ReadString().Replace('\\', '/');
                 var definition = new ConfigDefinition(package.ReadString(), package.ReadString());
                 string value = package.ReadString();
-                var config = configs.FirstOrDefault(other => Path.GetRelativePath(Paths.ConfigPath, other.ConfigFilePath) == file);
+                var config = configs.FirstOrDefault(other => RelativePath(other) == file);
                 if (config == null || !config.ContainsKey(definition))
                     continue;
                 config[definition].SetSerializedValue(value);
                 updated.Add(config.OwnerMetadata.GUID);
             }
             return updated;
+        }
+
+        /// <summary>
+        /// How a settings package names a config file: its path under Paths.ConfigPath.
+        /// </summary>
+        private static string RelativePath(ConfigFile config)
+        {
+            return Path.GetRelativePath(Paths.ConfigPath, config.ConfigFilePath);
         }
     }
 
