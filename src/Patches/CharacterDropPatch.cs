@@ -188,7 +188,7 @@ namespace RenneNex.Patches
                 if ((player != null && player.GetLong("playerID", 0L) != 0) || DamageTracker.HasContributor(monster, pair.Key)) participants.Add(pair.Key, pair.Value);
             }
             // If the last hitter was filtered out above, no last hitter is recorded, which leaves
-            // LastHitter mode with no recipient.
+            // LastHit mode with no recipient.
             var lastPlayer = participants.ContainsKey(update.LastPlayer) ? update.LastPlayer : ZDOID.None;
             var validated = new CombatUpdate(update.Epoch, update.Sequence, lastPlayer, participants);
             DamageTracker.AcceptSnapshot(monster, sender, validated, out bool stored);
