@@ -417,11 +417,11 @@ namespace RenneNex.Patches
                     var item = prefab ? prefab.GetComponent<ItemDrop>() : null;
                     if (!item || !prefab.GetComponent<ZNetView>()) throw new InvalidOperationException($"Loot item '{entry.Prefab}' is unavailable on the recipient.");
                     result.Name = ItemName(item);
-                    var inventory = ((Humanoid)player).GetInventory();
+                    var inventory = player.GetInventory();
                     int remaining = entry.Amount; int maxStack = Math.Max(1, item.m_itemData.m_shared.m_maxStackSize);
                     // A player who dies mid-delivery stops inventory insertion. What remains goes
                     // to the ground fallback or is reported as not collected.
-                    while (remaining > 0 && !((Character)player).IsDead())
+                    while (remaining > 0 && !player.IsDead())
                     {
                         // Items are inserted one max stack at a time, so a single AddItem never
                         // exceeds one slot.
@@ -437,7 +437,7 @@ namespace RenneNex.Patches
                         if (!added) break;
                     }
                     if (result.Received > 0 && Plugin.Instance?.ShowLootNotification?.Value == true)
-                        ((Character)player).Message(MessageHud.MessageType.TopLeft, $"Received {result.Received} {result.Name}");
+                        player.Message(MessageHud.MessageType.TopLeft, $"Received {result.Received} {result.Name}");
                     if (remaining <= 0) continue;
                     if (fallback)
                     {
@@ -448,12 +448,12 @@ namespace RenneNex.Patches
                             var data = item.m_itemData.Clone(); data.m_dropPrefab = prefab; data.m_stack = amount;
                             // Overflow is dropped slightly above and in front of the player. Any
                             // ground spawn failure aborts the entry and is logged.
-                            if (!ItemDrop.DropItem(data, amount, ((Component)player).transform.position + Vector3.up * 0.3f + ((Component)player).transform.forward * 0.5f, Quaternion.identity)) throw new InvalidOperationException("Ground item creation failed.");
+                            if (!ItemDrop.DropItem(data, amount, player.transform.position + Vector3.up * 0.3f + player.transform.forward * 0.5f, Quaternion.identity)) throw new InvalidOperationException("Ground item creation failed.");
                             remaining -= amount; result.Dropped += amount; result.Undelivered = remaining;
                         }
-                        if (showOverflowMessages) ((Character)player).Message(MessageHud.MessageType.Center, $"Inventory full. {full} {ItemName(item)} dropped at your feet.");
+                        if (showOverflowMessages) player.Message(MessageHud.MessageType.Center, $"Inventory full. {full} {ItemName(item)} dropped at your feet.");
                     }
-                    else if (showOverflowMessages) ((Character)player).Message(MessageHud.MessageType.Center, $"Inventory full. {remaining} {ItemName(item)} could not be collected.");
+                    else if (showOverflowMessages) player.Message(MessageHud.MessageType.Center, $"Inventory full. {remaining} {ItemName(item)} could not be collected.");
                 }
                 catch (Exception ex) { Plugin.Instance?.LogLootError($"Failed to deliver '{entry.Prefab}'", ex); }
             }
