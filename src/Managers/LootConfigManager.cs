@@ -30,7 +30,7 @@ namespace RenneNex.Managers
         /// Three times the file limit, since a snapshot carries both tables re-serialized as one
         /// JSON string.
         /// </summary>
-        private const int MaxSyncBytes = 3145728;
+        private const int MaxSyncBytes = 3 * MaxJsonBytes;
         private const int MaxTables = 4096;
         private const int MaxEntriesPerTable = 256;
         /// <summary>

@@ -152,7 +152,7 @@ public static class PlayerConsumePatch {
     }
 
     internal static List<CharacterDropPatch.GrantEntry> RollLoot(IReadOnlyList<LootEntryDto> table,Func<string,int> stackSize,Func<double> sample,Func<int,int,int> amount){
-        if(table==null || table.Count>256) throw new InvalidOperationException("Invalid pouch table.");
+        if(table==null || table.Count>CharacterDropPatch.MaxStacksPerGrant) throw new InvalidOperationException("Invalid pouch table.");
         var worst=new List<CharacterDropPatch.GrantEntry>();
         // Every entry is checked and also costed at its maximum amount.
         foreach(var entry in table){ if(entry==null || float.IsNaN(entry.Chance) || float.IsInfinity(entry.Chance) || entry.Chance<0 || entry.Chance>1 || entry.MinAmount<1 || entry.MaxAmount<entry.MinAmount) throw new InvalidOperationException("Invalid pouch loot entry."); worst.Add(new CharacterDropPatch.GrantEntry { Prefab=entry.ItemPrefab,Amount=entry.MaxAmount }); }
@@ -166,11 +166,11 @@ public static class PlayerConsumePatch {
     }
 
     internal static void ValidateGrant(IReadOnlyList<CharacterDropPatch.GrantEntry> entries,Func<string,int> stackSize=null){
-        if(entries==null || entries.Count>256) throw new InvalidOperationException("Too many reward entries.");
+        if(entries==null || entries.Count>CharacterDropPatch.MaxStacksPerGrant) throw new InvalidOperationException("Too many reward entries.");
         long count=0,stacks=0;
         // Stacks round up; for example, 75 items with a stack size of 50 give 2 stacks. Totals are
         // long and checked per entry, so they never overflow.
-        foreach(var entry in entries){ if(entry==null || !ValidPrefab(entry.Prefab) || entry.Amount<1) throw new InvalidOperationException("Invalid reward entry."); count+=entry.Amount; if(count>10000) throw new InvalidOperationException("Pouch exceeds 10,000 items."); if(stackSize!=null){int stack=stackSize(entry.Prefab); if(stack<1) throw new InvalidOperationException("Invalid stack size."); stacks+=((long)entry.Amount+stack-1)/stack; if(stacks>256) throw new InvalidOperationException("Pouch exceeds 256 stacks.");}}
+        foreach(var entry in entries){ if(entry==null || !ValidPrefab(entry.Prefab) || entry.Amount<1) throw new InvalidOperationException("Invalid reward entry."); count+=entry.Amount; if(count>CharacterDropPatch.MaxItemsPerGrant) throw new InvalidOperationException("Pouch exceeds 10,000 items."); if(stackSize!=null){int stack=stackSize(entry.Prefab); if(stack<1) throw new InvalidOperationException("Invalid stack size."); stacks+=((long)entry.Amount+stack-1)/stack; if(stacks>CharacterDropPatch.MaxStacksPerGrant) throw new InvalidOperationException("Pouch exceeds 256 stacks.");}}
     }
 
     internal static string FormatSummary(IReadOnlyList<CharacterDropPatch.DeliveryResult> results,string openMessage=null,bool showDepositNotifications=true)
@@ -221,7 +221,7 @@ public static class PlayerConsumePatch {
     /// Only Approved responses may carry entries or the fallback flag; the entry list is validated
     /// without stack sizes here, and these are checked later in Complete.
     /// </summary>
-    internal static OpenResponse ReadResponse(ZPackage package){var response=new OpenResponse{Request=ReadEnvelope(package),Status=(OpenStatus)package.ReadInt(),Fallback=package.ReadBool()};int count=package.ReadInt();if(!Enum.IsDefined(typeof(OpenStatus),response.Status) || count<0 || count>256 || (response.Status!=OpenStatus.Approved && (count!=0||response.Fallback)))throw new InvalidOperationException("Invalid pouch response status or entry count.");for(int i=0;i<count;i++)response.Entries.Add(new CharacterDropPatch.GrantEntry{Prefab=package.ReadString(),Amount=package.ReadInt()});ValidateGrant(response.Entries);if(package.GetPos()!=package.Size())throw new InvalidOperationException("Trailing pouch response data.");return response;}
+    internal static OpenResponse ReadResponse(ZPackage package){var response=new OpenResponse{Request=ReadEnvelope(package),Status=(OpenStatus)package.ReadInt(),Fallback=package.ReadBool()};int count=package.ReadInt();if(!Enum.IsDefined(typeof(OpenStatus),response.Status) || count<0 || count>CharacterDropPatch.MaxStacksPerGrant || (response.Status!=OpenStatus.Approved && (count!=0||response.Fallback)))throw new InvalidOperationException("Invalid pouch response status or entry count.");for(int i=0;i<count;i++)response.Entries.Add(new CharacterDropPatch.GrantEntry{Prefab=package.ReadString(),Amount=package.ReadInt()});ValidateGrant(response.Entries);if(package.GetPos()!=package.Size())throw new InvalidOperationException("Trailing pouch response data.");return response;}
     static void Show(Player player,string text)=>player.Message(MessageHud.MessageType.Center,text,0,null);
     static IEnumerator Ignore(long sender,ZPackage package){ yield break; }
     /// <summary>
