@@ -301,7 +301,7 @@ namespace RenneNex.Managers
                 JObject entry = entryToken as JObject;
                 if (entry == null) throw new InvalidDataException(context + ": null or invalid drop entry.");
                 JToken item = entry["ItemPrefab"];
-                if (item == null || item.Type != JTokenType.String || !ValidPrefab((string)entry["ItemPrefab"])) throw new InvalidDataException(context + ": invalid ItemPrefab.");
+                if (item == null || item.Type != JTokenType.String || !ValidPrefab((string)item)) throw new InvalidDataException(context + ": invalid ItemPrefab.");
                 JToken chanceToken = entry["Chance"];
                 // An integer Chance such as 1 counts as 1.0.
                 if (chanceToken == null || chanceToken.Type != JTokenType.Float && chanceToken.Type != JTokenType.Integer) throw new InvalidDataException(context + ": Chance must be numeric.");
@@ -311,7 +311,7 @@ namespace RenneNex.Managers
                 if (minToken == null || maxToken == null || minToken.Type != JTokenType.Integer || maxToken.Type != JTokenType.Integer) throw new InvalidDataException(context + ": amounts must be integers.");
                 // Amounts are read as long, so values above Int32.MaxValue are caught by the range
                 // check below instead of overflowing.
-                long min = (long)entry["MinAmount"], max = (long)entry["MaxAmount"];
+                long min = (long)minToken, max = (long)maxToken;
                 if (min < 1 || max < min || max > int.MaxValue) throw new InvalidDataException(context + ": require 1 <= MinAmount <= MaxAmount <= Int32.MaxValue.");
             }
         }

@@ -341,8 +341,7 @@ namespace RenneNex.Patches
                 if (Player.m_localPlayer && Player.m_localPlayer.GetZDOID() == recipient.CharacterId) Deliver(Player.m_localPlayer, entries, fallback);
                 return;
             }
-            var package = WriteGrant(id, recipient.CharacterId, entries, fallback);
-            grantRpc.SendPackage(recipient.PeerId, package);
+            grantRpc.SendPackage(recipient.PeerId, WriteGrant(id, recipient.CharacterId, entries, fallback));
         }
 
         internal static ZPackage WriteGrant(string id, ZDOID player, IReadOnlyList<GrantEntry> entries, bool fallback)

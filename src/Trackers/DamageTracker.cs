@@ -91,10 +91,12 @@ namespace RenneNex.Trackers
                 __state = null;
                 if (!Patches.CharacterDropPatch.IsConfiguredOwner(__instance) || __instance.IsDead() || hit == null)
                     return;
-                var state = new HitState { Monster = __instance.GetZDOID() };
-                state.Player = hit.GetAttacker() is Player player ? player.GetZDOID() : ZDOID.None;
-                state.Before = __instance.GetHealth();
-                __state = state;
+                __state = new HitState
+                {
+                    Monster = __instance.GetZDOID(),
+                    Player = hit.GetAttacker() is Player player ? player.GetZDOID() : ZDOID.None,
+                    Before = __instance.GetHealth()
+                };
             }
 
             private static void Postfix(Character __instance, HitState __state)
