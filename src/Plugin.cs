@@ -72,10 +72,10 @@ public sealed class Plugin : BaseUnityPlugin
             harmony.PatchAll(typeof(RenneNex.Patches.CharacterDropPatch.DestroyedZdoPatch));
             harmony.PatchAll(typeof(RenneNex.Patches.CharacterDropPatch.VanillaDropPatch));
             SynchronizationManager.OnConfigurationSynchronized += OnConfigurationSynchronized;
-            string pouchDirectory = System.IO.Path.Combine(Paths.ConfigPath, PluginName);
-            Pouches = new PouchManager(pouchDirectory, Logger);
+            string configDirectory = System.IO.Path.Combine(Paths.ConfigPath, PluginName);
+            Pouches = new PouchManager(configDirectory, Logger);
             Pouches.Initialize();
-            LootConfig = new LootConfigManager(pouchDirectory, Logger);
+            LootConfig = new LootConfigManager(configDirectory, Logger);
             LootConfig.Initialize();
             // Network setup runs after LootConfig exists because the drop and consume patches rely
             // on it.

@@ -191,10 +191,10 @@ namespace RenneNex.Patches
             // LastHit mode with no recipient.
             var lastPlayer = participants.ContainsKey(update.LastPlayer) ? update.LastPlayer : ZDOID.None;
             var validated = new CombatUpdate(update.Epoch, update.Sequence, lastPlayer, participants);
-            DamageTracker.AcceptSnapshot(monster, sender, validated, out bool stored);
+            DamageTracker.AcceptSnapshot(monster, sender, validated, out bool valid);
             // Loot is rolled only for a death snapshot the tracker accepted. Non-death updates
             // stop here after being stored.
-            if (!stored || !death) return;
+            if (!valid || !death) return;
             // The death is marked processed before distribution, so a later exception still blocks
             // a second payout for the same monster.
             ProcessedDeaths.Add(monster, Time.realtimeSinceStartup);
